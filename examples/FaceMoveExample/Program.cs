@@ -1,0 +1,100 @@
+// Plays the engine's part for FaceMove: builds its scene, calls Start, then Update about 30 times
+// a second. A typed `pause` or `resume` calls OnApplicationPause; end of input quits.
+using System;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using UnityEngine;
+
+public static class FaceMoveExample {
+
+    public static T[] Table<T>(string name)
+    {
+        return (T[])typeof(FaceMove).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+    }
+
+    /// <summary>
+    /// The four models that FaceMove's tables name, each tagged with its name, with its face path
+    /// and blend-shape renderer; then an object holding FaceMove.
+    /// </summary>
+    public static (GameObject host, GameObject[] models) BuildScene()
+    {
+        var names = Table<string>("objectNames");
+        var blends = Table<string>("blendObjs");
+        var models = new GameObject[names.Length];
+        for (int i = 0; i < names.Length; i++)
+        {
+            models[i] = new GameObject(names[i]) { tag = names[i] };
+            var parent = models[i].transform;
+            foreach (var name in Table<string>("faceObjs")[i].Split('/'))
+            {
+                var child = new GameObject(name);
+                child.transform.SetParent(parent);
+                parent = child.transform;
+            }
+            if (blends[i] != "")
+            {
+                var mesh = new GameObject(blends[i]);
+                mesh.transform.SetParent(models[i].transform);
+                mesh.AddComponent<SkinnedMeshRenderer>();
+            }
+        }
+        var host = new GameObject("FaceMove");
+        host.AddComponent<FaceMove>();
+        return (host, models);
+    }
+
+    public static Transform Face(GameObject[] models, int i)
+    {
+        return models[i].transform.Find(Table<string>("faceObjs")[i]);
+    }
+
+    public static SkinnedMeshRenderer Blender(GameObject[] models, int i)
+    {
+        var blend = Table<string>("blendObjs")[i];
+        return blend == "" ? null : models[i].transform.Find(blend).gameObject.GetComponentInChildren<SkinnedMeshRenderer>();
+    }
+
+    /// <summary>
+    /// The shown model's name, head rotation and the weights FaceMove sets on it; null when none
+    /// is shown.
+    /// </summary>
+    static string Describe(GameObject[] models)
+    {
+        int i = Array.FindIndex(models, model => model.activeSelf);
+        if (i == -1) return null;
+        var text = models[i].name + " rotation " + Face(models, i).rotation.value;
+        var blender = Blender(models, i);
+        var shapes = new[] { "leftEyes", "rightEyes", "mouceblends" }.Select(table => Table<int>(table)[i]);
+        foreach (var shape in shapes.Where(shape => blender != null && shape != -1).Distinct())
+        {
+            text += " weight[" + shape + "]=" + blender.GetBlendShapeWeight(shape);
+        }
+        return text;
+    }
+
+    public static void Main()
+    {
+        var (host, models) = BuildScene();
+        host.SendMessage("Start");
+        var line = Task.Run(Console.ReadLine);
+        string shown = null;
+        while (true)
+        {
+            if (line.IsCompleted)
+            {
+                if (line.Result == null) return;
+                if (line.Result == "pause" || line.Result == "resume")
+                {
+                    host.SendMessage("OnApplicationPause", line.Result == "pause");
+                }
+                line = Task.Run(Console.ReadLine);
+            }
+            host.SendMessage("Update");
+            var state = Describe(models);
+            if (state != shown) Console.WriteLine(shown = state);
+            Thread.Sleep(33);
+        }
+    }
+}
