@@ -9,10 +9,14 @@ using UnityEngine;
 
 public static class FaceMoveExample {
 
-    public static T[] Table<T>(string name)
+    static T[] Table<T>(string name)
     {
         return (T[])typeof(FaceMove).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
     }
+
+    static readonly string[] faceObjs = Table<string>("faceObjs");
+    static readonly string[] blendObjs = Table<string>("blendObjs");
+    static readonly int[][] shapeTables = { Table<int>("leftEyes"), Table<int>("rightEyes"), Table<int>("mouceblends") };
 
     /// <summary>
     /// The four models that FaceMove's tables name, each tagged with its name, with its face path
@@ -21,21 +25,20 @@ public static class FaceMoveExample {
     public static (GameObject host, GameObject[] models) BuildScene()
     {
         var names = Table<string>("objectNames");
-        var blends = Table<string>("blendObjs");
         var models = new GameObject[names.Length];
         for (int i = 0; i < names.Length; i++)
         {
             models[i] = new GameObject(names[i]) { tag = names[i] };
             var parent = models[i].transform;
-            foreach (var name in Table<string>("faceObjs")[i].Split('/'))
+            foreach (var name in faceObjs[i].Split('/'))
             {
                 var child = new GameObject(name);
                 child.transform.SetParent(parent);
                 parent = child.transform;
             }
-            if (blends[i] != "")
+            if (blendObjs[i] != "")
             {
-                var mesh = new GameObject(blends[i]);
+                var mesh = new GameObject(blendObjs[i]);
                 mesh.transform.SetParent(models[i].transform);
                 mesh.AddComponent<SkinnedMeshRenderer>();
             }
@@ -47,13 +50,12 @@ public static class FaceMoveExample {
 
     public static Transform Face(GameObject[] models, int i)
     {
-        return models[i].transform.Find(Table<string>("faceObjs")[i]);
+        return models[i].transform.Find(faceObjs[i]);
     }
 
     public static SkinnedMeshRenderer Blender(GameObject[] models, int i)
     {
-        var blend = Table<string>("blendObjs")[i];
-        return blend == "" ? null : models[i].transform.Find(blend).gameObject.GetComponentInChildren<SkinnedMeshRenderer>();
+        return blendObjs[i] == "" ? null : models[i].transform.Find(blendObjs[i]).gameObject.GetComponentInChildren<SkinnedMeshRenderer>();
     }
 
     /// <summary>
@@ -66,8 +68,7 @@ public static class FaceMoveExample {
         if (i == -1) return null;
         var text = models[i].name + " rotation " + Face(models, i).rotation.value;
         var blender = Blender(models, i);
-        var shapes = new[] { "leftEyes", "rightEyes", "mouceblends" }.Select(table => Table<int>(table)[i]);
-        foreach (var shape in shapes.Where(shape => blender != null && shape != -1).Distinct())
+        foreach (var shape in shapeTables.Select(table => table[i]).Where(shape => blender != null && shape != -1).Distinct())
         {
             text += " weight[" + shape + "]=" + blender.GetBlendShapeWeight(shape);
         }
