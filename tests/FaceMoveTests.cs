@@ -52,8 +52,10 @@ public class FaceMoveTests {
 
     static void SendUntilTurned(int id, float x, float y, float z)
     {
+        var face = FaceMoveExample.Face(models, 0);
+        var turned = rest * Quaternion.Euler(new Vector3(x, z, y));
         Send(id + " " + x + " " + y + " " + z + " 0.5 0.5 0");
-        Until(() => FaceMoveExample.Face(models, 0).rotation.Equals(rest * Quaternion.Euler(new Vector3(x, z, y))));
+        Until(() => face.rotation.Equals(turned));
     }
 
     static void SendUntilWeighted(string eyesAndMouth, float eye, float mouth)
