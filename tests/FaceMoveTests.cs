@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
@@ -9,12 +10,14 @@ using Xunit;
 
 /// <summary>
 /// The port binds once per process, so every test shares one FaceMove, started as the example
-/// starts it. Its first packets name ids out of range, then model 0.
+/// starts it. Its first packets name ids out of range, then model 0. Before it binds the port,
+/// the start command's program runs once on its own.
 /// </summary>
 public class FaceMoveTests {
 
     static readonly UdpClient sender = new UdpClient();
     static readonly Quaternion rest = Quaternion.Euler(new Vector3(0, 90, 0));
+    static readonly string started = RunExample("3 0 0 0 0.1 0.1 0.7", "3 0 0 0 0.5 0.1 0.7");
     static readonly (GameObject host, GameObject[] models) scene = Start();
     static GameObject[] models => scene.models;
 
@@ -27,6 +30,24 @@ public class FaceMoveTests {
         Send("4 0 0 0 0.5 0.5 0");
         Send("0 0 0 0 0.5 0.5 0");
         return scene;
+    }
+
+    /// <summary>
+    /// Sends the packets once the program has bound the port, then ends its input; returns what it
+    /// printed once it quit.
+    /// </summary>
+    static string RunExample(params string[] packets)
+    {
+        var start = new ProcessStartInfo("dotnet", typeof(FaceMoveExample).Assembly.Location) { RedirectStandardInput = true, RedirectStandardOutput = true };
+        var example = Process.Start(start);
+        example.StandardOutput.ReadLine();
+        foreach (var packet in packets)
+        {
+            Send(packet);
+        }
+        Thread.Sleep(500);
+        example.StandardInput.Close();
+        return example.WaitForExit(5000) ? example.StandardOutput.ReadToEnd() : "";
     }
 
     static void Send(string packet)
@@ -74,6 +95,12 @@ public class FaceMoveTests {
         SendUntilTurned(2, 40, 0, 0);
         Assert.True(models[0].activeSelf);
         Assert.False(models[2].activeSelf);
+    }
+
+    [Fact]
+    public void StartCommandShowsTheModelWithEachEyeOnItsOwnShape()
+    {
+        Assert.Matches(@"\nvj_performer rotation .* weight\[2\]=66 weight\[6\]=100 weight\[5\]=100\n", started);
     }
 
     [Fact]
