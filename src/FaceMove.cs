@@ -52,8 +52,7 @@ public class FaceMove : MonoBehaviour {
     private void openServer()
     {
 
-        // The UdpClient outlives a pause, so resuming reuses the bound port instead of binding it
-        // again.
+        // A pause closes the UdpClient, so resuming binds the port again.
         if (isReceiving) return;
 
         faceRot = Vector3.zero;
@@ -69,15 +68,17 @@ public class FaceMove : MonoBehaviour {
     private void closeServer()
     {
 
-        // Wait returns only once the loop checks isReceiving, which it does between packets.
+        // Closing the socket ends a receive that waits for a packet, so the loop stops at once.
         if (!isReceiving) return;
 
         isReceiving = false;
+        udp?.Close();
 
-        if (receiveTask != null && receiveTask.Status == TaskStatus.Running)
+        if (receiveTask != null && !receiveTask.IsCompleted)
         {
             receiveTask.Wait();
         }
+        udp = null;
     }
 
     private async Task dataReceiveTask()
@@ -145,7 +146,7 @@ public class FaceMove : MonoBehaviour {
                     Debug.Log(e);
                 }
             }
-        });
+        }).ConfigureAwait(false);
     }
 
     private void Start()
@@ -226,5 +227,10 @@ public class FaceMove : MonoBehaviour {
         {
             openServer();
         }
+    }
+
+    private void OnDestroy()
+    {
+        closeServer();
     }
 }

@@ -150,4 +150,12 @@ public class FaceMoveTests {
         scene.host.SendMessage("OnApplicationPause", false);
         SendUntilTurned(0, 5, 6, 7);
     }
+
+    [Fact]
+    public void FreesThePortWhenDestroyed()
+    {
+        scene.host.SendMessage("OnDestroy");
+        new UdpClient(55555).Close();
+        scene.host.SendMessage("OnApplicationPause", false);
+    }
 }

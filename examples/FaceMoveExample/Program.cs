@@ -1,5 +1,6 @@
 // Plays the engine's part for FaceMove: builds its scene, calls Start, then Update about 30 times
-// a second. A typed `pause` or `resume` calls OnApplicationPause; end of input quits.
+// a second. A typed `pause` or `resume` calls OnApplicationPause; end of input calls OnDestroy
+// and quits.
 using System;
 using System.Linq;
 using System.Reflection;
@@ -85,7 +86,11 @@ public static class FaceMoveExample {
         {
             if (line.IsCompleted)
             {
-                if (line.Result == null) return;
+                if (line.Result == null)
+                {
+                    host.SendMessage("OnDestroy");
+                    return;
+                }
                 if (line.Result == "pause" || line.Result == "resume")
                 {
                     host.SendMessage("OnApplicationPause", line.Result == "pause");
