@@ -28,7 +28,7 @@ public class FaceMove : MonoBehaviour {
     /// When the left and right indices match and are not -1, one shared blink shape gets the
     /// average of both eyes.
     /// </summary>
-    static int[] mouceblends = { 0, 0, -1, 5 };
+    static int[] mouthBlends = { 0, 0, -1, 5 };
     static int[] leftEyes = { 1, 22, -1, 2 };
     static int[] rightEyes = { 1, 24, -1, 6 };
 
@@ -47,7 +47,7 @@ public class FaceMove : MonoBehaviour {
     static float leftEye;
     static float rightEye;
     private const float THRESHOLD = 0.2f;
-    static float mouceOpen;
+    static float mouthOpen;
 
     private void openServer()
     {
@@ -138,7 +138,7 @@ public class FaceMove : MonoBehaviour {
 
                     // Scales 0 to 0.5 onto weight 0 to 100. For example, 0.3 gives 60, and
                     // anything at or above 0.5 is capped at 100.
-                    mouceOpen = Math.Min(100, nums[5]*200);
+                    mouthOpen = Math.Min(100, nums[5]*200);
 
                 }
                 catch (Exception e)
@@ -208,9 +208,9 @@ public class FaceMove : MonoBehaviour {
                 }
             }
 
-            if (blendObjs[characterId] != "" && mouceblends[characterId] != -1)
+            if (blendObjs[characterId] != "" && mouthBlends[characterId] != -1)
             {
-                blenders[characterId].SetBlendShapeWeight(mouceblends[characterId], mouceOpen);
+                blenders[characterId].SetBlendShapeWeight(mouthBlends[characterId], mouthOpen);
             }
             
         }

@@ -17,7 +17,7 @@ public static class FaceMoveExample {
 
     static readonly string[] faceObjs = Table<string>("faceObjs");
     static readonly string[] blendObjs = Table<string>("blendObjs");
-    static readonly int[][] shapeTables = { Table<int>("leftEyes"), Table<int>("rightEyes"), Table<int>("mouceblends") };
+    static readonly int[][] shapeTables = { Table<int>("leftEyes"), Table<int>("rightEyes"), Table<int>("mouthBlends") };
 
     /// <summary>
     /// The four models that FaceMove's tables name, each tagged with its name, with its face path
